@@ -92,7 +92,7 @@ namespace VelmeVel.Caching
 
         public void InsertValue(string key, T value, DateTime absoluteExpiration)
         {
-            Contract.Requires<ArgumentNullException>(!string.IsNullOrEmpty(key));
+            if (string.IsNullOrEmpty(key)) throw new ArgumentNullException("key");
 
             // The value is written to a temporary file first, so the cache file is replaced in one
             // move under the key's lock.
@@ -148,7 +148,7 @@ namespace VelmeVel.Caching
 
         public T GetValue(string key)
         {
-            Contract.Requires<ArgumentNullException>(!string.IsNullOrEmpty(key));
+            if (string.IsNullOrEmpty(key)) throw new ArgumentNullException("key");
 
             FileDescriptor fileDescriptor;
 
@@ -195,7 +195,7 @@ namespace VelmeVel.Caching
 
         public void EvictValue(string key)
         {
-            Contract.Requires<ArgumentNullException>(!string.IsNullOrEmpty(key));
+            if (string.IsNullOrEmpty(key)) throw new ArgumentNullException("key");
 
             FileDescriptor fileDescriptor;
 

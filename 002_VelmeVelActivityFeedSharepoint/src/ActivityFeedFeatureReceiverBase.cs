@@ -50,6 +50,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                     SPListCollection lstCollection = web.Lists;
                     AddEventReciversToLists(lstCollection);
                 }
+                SetConnectionStirng(properties);
             }
             catch (Exception ex)
             {

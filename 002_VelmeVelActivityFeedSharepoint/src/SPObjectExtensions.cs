@@ -12,28 +12,28 @@ namespace VelmeVel.ActivityFeed.Sharepoint
         /// </summary>
         public static Topic AsTopic(this SPList list)
         {
-            Contract.Requires<ArgumentNullException>(list != null);
+            if (list == null) throw new ArgumentNullException("list");
 
             return new Topic("SPList/" + list.ID);
         }
 
         public static Topic AsTopic(this SPWeb web)
         {
-            Contract.Requires<ArgumentNullException>(web != null);
+            if (web == null) throw new ArgumentNullException("web");
 
             return new Topic("SPWeb/" + web.ID);
         }
 
         public static Topic AsTopic(this SPSite site)
         {
-            Contract.Requires<ArgumentNullException>(site != null);
+            if (site == null) throw new ArgumentNullException("site");
 
             return new Topic("SPSite/" + site.ID);
         }
 
         public static Topic AsTopic(this SPUser user)
         {
-            Contract.Requires<ArgumentNullException>(user != null);
+            if (user == null) throw new ArgumentNullException("user");
 
             // User IDs are integers scoped to a site collection, so this key alone is not unique
             // across site collections.
