@@ -87,7 +87,7 @@ namespace VelmeVel.Caching
 
             // The journal is opened for appending only after it has been replayed, so the history
             // is kept.
-            fileNameLookupFile = new StreamWriter(File.Open(fileLookupPath, FileMode.Append));
+            fileNameLookupFile = TextWriter.Synchronized(new StreamWriter(File.Open(fileLookupPath, FileMode.Append)));
         }
 
         public void InsertValue(string key, T value, DateTime absoluteExpiration)

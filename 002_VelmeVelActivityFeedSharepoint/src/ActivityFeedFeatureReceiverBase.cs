@@ -40,6 +40,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                         throw new SPException("Cannot activate feature");
                     // At site scope every web in the collection is hooked, not just the root web.
                     foreach (SPWeb spWeb in site.AllWebs)
+                    using (spWeb)
                     {
                         SPListCollection lstCollection = spWeb.Lists;
                         AddEventReciversToLists(lstCollection);
@@ -122,7 +123,8 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                     for (int cnt = 0; cnt < site.AllWebs.Count; cnt++)
                     {
                         web = site.AllWebs[cnt];
-                        RemoveEvents(web);
+                        using (web)
+                            RemoveEvents(web);
                     }
                 }
                 else

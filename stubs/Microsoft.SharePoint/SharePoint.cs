@@ -27,12 +27,15 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get; set; }
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         public Guid ID { get; set; }
         public SPSite Site { get; set; }
         public SPListCollection Lists { get; } = new SPListCollection();
         public SPUserCollection AllUsers { get; } = new SPUserCollection();
+
+        // Nothing native is held here, so disposing a web opened from AllWebs frees nothing.
+        public void Dispose() { }
     }
 
     public class SPListCollection : List<SPList> { }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using VelmeVel.Caching;
 using Xunit;
 
@@ -56,6 +57,26 @@ namespace VelmeVel.Tests
                 Assert.Null(cache.GetValue("evicted"));
                 Assert.Equal("4", cache.GetValue("back"));
                 Assert.Equal("5", cache.GetValue("a|b"));
+            }
+        }
+
+        [Fact]
+        public void JournalWrittenFromManyThreadsReplays()
+        {
+            var expiry = DateTime.Now.AddHours(1);
+            using (var cache = NewCache())
+            {
+                Parallel.For(0, 20000, i =>
+                {
+                    cache.InsertValue("key" + i, "value" + i, expiry);
+                    if (i % 2 == 1) cache.EvictValue("key" + i);
+                });
+            }
+
+            using (var cache = NewCache())
+            {
+                for (var i = 0; i < 20000; i++)
+                    Assert.Equal(i % 2 == 0 ? "value" + i : null, cache.GetValue("key" + i));
             }
         }
 
