@@ -18,7 +18,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
         /// All receivers added by this feature share this name, and deactivation removes receivers
         /// by matching it, so changing it orphans existing registrations.
         /// </summary>
-        const string ActivtyFeedEventName = "ActivityFeedEvent";
+        const string ActivityFeedEventName = "ActivityFeedEvent";
         /// <summary>
         /// Return connection string for the database
         /// </summary>
@@ -43,15 +43,15 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                     using (spWeb)
                     {
                         SPListCollection lstCollection = spWeb.Lists;
-                        AddEventReciversToLists(lstCollection);
+                        AddEventReceiversToLists(lstCollection);
                     }
                 }
                 else
                 {
                     SPListCollection lstCollection = web.Lists;
-                    AddEventReciversToLists(lstCollection);
+                    AddEventReceiversToLists(lstCollection);
                 }
-                SetConnectionStirng(properties);
+                SetConnectionString(properties);
             }
             catch (Exception ex)
             {
@@ -65,7 +65,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
         /// Adds one receiver per event type for each qualifying list; running it twice on the same
         /// list registers duplicate receivers.
         /// </summary>
-        void AddEventReciversToLists(SPListCollection lstCollection)
+        void AddEventReceiversToLists(SPListCollection lstCollection)
         {
             for (int cnt = 0; cnt < lstCollection.Count; cnt++)
             {
@@ -83,7 +83,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                         Type eventReceiverType = GetEventReceiverClassName();
                         definition.Assembly = eventReceiverType.Assembly.FullName;
                         definition.Class = eventReceiverType.FullName;
-                        definition.Name = ActivtyFeedEventName;
+                        definition.Name = ActivityFeedEventName;
                         definition.Type = type;
                         definition.SequenceNumber = 1000;
                         // Asynchronous, so the feed is written after the item is saved and a
@@ -149,7 +149,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                 // later receivers down into the current slot.
                 for (int i = 0; i < list.EventReceivers.Count; )
                 {
-                    if (list.EventReceivers[i].Name == ActivtyFeedEventName)
+                    if (list.EventReceivers[i].Name == ActivityFeedEventName)
                         list.EventReceivers[i].Delete();
                     else
                         i++;
@@ -165,7 +165,7 @@ namespace VelmeVel.ActivityFeed.Sharepoint
         /// Adds the "ActivityFeed" connection string to the web application's web.config through
         /// configuration modifications.
         /// </summary>
-        private void SetConnectionStirng(SPFeatureReceiverProperties properties)
+        private void SetConnectionString(SPFeatureReceiverProperties properties)
         {
             SPWebApplication webApp;
 
