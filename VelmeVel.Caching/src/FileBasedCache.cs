@@ -98,11 +98,9 @@ namespace VelmeVel.Caching
             // move under the key's lock.
             var tempFilePath = Path.GetTempFileName();
 
-            BinaryWriter binaryWriter;
-
             using (var fileStream = File.OpenWrite(tempFilePath))
             {
-                binaryWriter = new BinaryWriter(fileStream);
+                var binaryWriter = new BinaryWriter(fileStream);
 
                 // The expiry is stored as an 8-byte Int64 ahead of the payload. GetValue reads it
                 // back in the same order.
@@ -113,20 +111,20 @@ namespace VelmeVel.Caching
 
             var fileDescriptor = new FileDescriptor(Guid.NewGuid().ToString());
 
-            var actualFileName = fileLookup.GetOrAdd(key, fileDescriptor);
+            var actualFileDescriptor = fileLookup.GetOrAdd(key, fileDescriptor);
 
             // Only the thread whose descriptor was stored writes the ADD line. The journal
             // therefore holds one ADD per key until its DEL.
-            if (ReferenceEquals(actualFileName, fileDescriptor))
+            if (ReferenceEquals(actualFileDescriptor, fileDescriptor))
             {
-                fileNameLookupFile.WriteLine("ADD" + "|" + actualFileName + "|" + key);
+                fileNameLookupFile.WriteLine("ADD" + "|" + actualFileDescriptor + "|" + key);
                 fileNameLookupFile.Flush();
             }
 
             // Locking the shared descriptor instance serialises all file work for one key.
-            lock (actualFileName)
+            lock (actualFileDescriptor)
             {
-                var filePath = Path.Combine(cacheDirectory, actualFileName.FileName);
+                var filePath = Path.Combine(cacheDirectory, actualFileDescriptor.FileName);
 
                 var tempFile = filePath + ".tmp";
 
@@ -152,9 +150,7 @@ namespace VelmeVel.Caching
 
             FileDescriptor fileDescriptor;
 
-            var found = fileLookup.TryGetValue(key, out fileDescriptor);
-
-            if (!found) return null;
+            if (!fileLookup.TryGetValue(key, out fileDescriptor)) return null;
 
             lock (fileDescriptor)
             {
