@@ -1,5 +1,4 @@
 using Microsoft.SharePoint;
-using VelmeVel.ActivityFeed.Sharepoint;
 using Raven.Client;
 
 namespace VelmeVel.ActivityFeed.Sharepoint
@@ -23,7 +22,6 @@ namespace VelmeVel.ActivityFeed.Sharepoint
                 // disposed without saving.
                 documentSession.SaveChanges();
             }
-            return;
         }
 
         public override void ItemUpdated(SPItemEventProperties properties)
@@ -36,7 +34,6 @@ namespace VelmeVel.ActivityFeed.Sharepoint
 
                 documentSession.SaveChanges();
             }
-            return;
         }
 
         /// <summary>

@@ -62,15 +62,13 @@ namespace VelmeVel.ActivityFeed.Sharepoint
         /// </summary>
         protected virtual UpdateContent GetUpdateContent(SPItemEventProperties properties, SPEventReceiverType eventType)
         {
-
-            var content = new SpListItemContent
+            return new SpListItemContent
             {
                 Title = properties.ListItem.DisplayName,
                 Url = properties.ListItem.Url,
                 EventType = eventType,
                 ListTemplate = properties.List.BaseTemplate
             };
-            return content;
         }
 
     }

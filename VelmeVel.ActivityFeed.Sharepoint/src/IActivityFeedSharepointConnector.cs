@@ -1,5 +1,4 @@
 using Microsoft.SharePoint;
-using System.Diagnostics.Contracts;
 
 namespace VelmeVel.ActivityFeed.Sharepoint
 {

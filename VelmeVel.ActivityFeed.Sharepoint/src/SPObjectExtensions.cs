@@ -1,6 +1,5 @@
 using System;
 using Microsoft.SharePoint;
-using System.Diagnostics.Contracts;
 
 namespace VelmeVel.ActivityFeed.Sharepoint
 {
